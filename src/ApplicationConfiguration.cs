@@ -1,0 +1,13 @@
+/// <summary>
+/// Sets Windows Forms process defaults (visual styles, GDI text rendering, per-monitor DPI); it
+/// must run before the first window exists.
+/// </summary>
+internal static class ApplicationConfiguration
+{
+    public static void Initialize()
+    {
+        System.Windows.Forms.Application.EnableVisualStyles();
+        System.Windows.Forms.Application.SetCompatibleTextRenderingDefault(false);
+        System.Windows.Forms.Application.SetHighDpiMode(System.Windows.Forms.HighDpiMode.PerMonitorV2);
+    }
+}
