@@ -7,14 +7,23 @@ public class MainFormTests
     private static (string, byte[]?)[] Textures(int count) =>
         Enumerable.Range(1, count).Select(n => (TestCache.Id(n), (byte[]?)(n % 2 == 0 ? TestCache.Grey : TestCache.Colour))).ToArray();
 
+    private static MainForm ShowLoaded(TestCache appData, (string, byte[]?)[] textures, string status)
+    {
+        appData.Write("NeuroViewer", textures);
+        // Shown as Application.Run would, with its synchronisation context.
+        SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
+        var form = new MainForm();
+        form.Show();
+        TestCache.WaitForStatus(form, status);
+        return form;
+    }
+
     [Fact]
     public void LoadingAnAccountShowsItsFirstPage()
     {
         using var appData = new TestCache();
-        appData.Write("NeuroViewer", Textures(501));
-        using MainForm form = TestCache.ShowMainForm();
+        using MainForm form = ShowLoaded(appData, Textures(501), "Showing 500 images · scanned 500 of 501");
 
-        TestCache.WaitForStatus(form, "Showing 500 images · scanned 500 of 501");
         Assert.Equal(500, TestCache.Field<ThumbnailGrid>(form, "_grid").ItemCount);
         Assert.True(TestCache.Field<Button>(form, "_loadMore").Enabled);
     }
@@ -23,9 +32,7 @@ public class MainFormTests
     public void LoadMoreDecodesTheNextPageAndIsDisabledOnceAllAreScanned()
     {
         using var appData = new TestCache();
-        appData.Write("NeuroViewer", Textures(501));
-        using MainForm form = TestCache.ShowMainForm();
-        TestCache.WaitForStatus(form, "Showing 500 images · scanned 500 of 501");
+        using MainForm form = ShowLoaded(appData, Textures(501), "Showing 500 images · scanned 500 of 501");
 
         TestCache.Field<Button>(form, "_loadMore").PerformClick();
 
@@ -37,9 +44,7 @@ public class MainFormTests
     public void FilterKeepsIdsContainingTheTextIgnoringCase()
     {
         using var appData = new TestCache();
-        appData.Write("NeuroViewer", Ids.Select(id => (id, (byte[]?)TestCache.Grey)).ToArray());
-        using MainForm form = TestCache.ShowMainForm();
-        TestCache.WaitForStatus(form, "Showing 3 images · scanned 3 of 3");
+        using MainForm form = ShowLoaded(appData, Ids.Select(id => (id, (byte[]?)TestCache.Grey)).ToArray(), "Showing 3 images · scanned 3 of 3");
         var search = TestCache.Field<TextBox>(form, "_search");
 
         search.Text = " ABCDEF ";
@@ -54,13 +59,11 @@ public class MainFormTests
     public void SortOrdersByCacheOrderDateIdAndSize()
     {
         using var appData = new TestCache();
-        string root = appData.Write("NeuroViewer", (Ids[0], TestCache.Grey), (Ids[1], TestCache.Colour), (Ids[2], TestCache.Grey));
-        // Id 3 is newest and id 1 oldest; ids 3 and abcdef.. tie on size, below the colour one.
-        File.SetLastWriteTimeUtc(Path.Combine(root, "0", Ids[0] + ".texture"), new DateTime(2026, 3, 1));
-        File.SetLastWriteTimeUtc(Path.Combine(root, "0", Ids[1] + ".texture"), new DateTime(2026, 1, 1));
-        File.SetLastWriteTimeUtc(Path.Combine(root, "a", Ids[2] + ".texture"), new DateTime(2026, 2, 1));
-        using MainForm form = TestCache.ShowMainForm();
-        TestCache.WaitForStatus(form, "Showing 3 images · scanned 3 of 3");
+        using MainForm form = ShowLoaded(appData, [(Ids[0], TestCache.Grey), (Ids[1], TestCache.Colour), (Ids[2], TestCache.Grey)], "Showing 3 images · scanned 3 of 3");
+        // Ids[0] is newest and Ids[1] oldest; Ids[0] and Ids[2] tie on size, below the colour one.
+        int[] months = [3, 1, 2];
+        for (int n = 0; n < 3; n++)
+            File.SetLastWriteTimeUtc(Path.Combine(appData.AppData, "NeuroViewer", "texturecache", Ids[n][..1], Ids[n] + ".texture"), new DateTime(2026, months[n], 1));
         var sort = TestCache.Field<ComboBox>(form, "_sort");
         int[][] expected = [[1, 0, 2], [0, 2, 1], [1, 2, 0], [1, 0, 2], [2, 0, 1], [1, 0, 2], [0, 2, 1]];
 
@@ -76,9 +79,7 @@ public class MainFormTests
     public void SmallThumbnailsLayTheGridOutAgainAndLaterPagesDecodeAtThatSize()
     {
         using var appData = new TestCache();
-        appData.Write("NeuroViewer", Textures(501));
-        using MainForm form = TestCache.ShowMainForm();
-        TestCache.WaitForStatus(form, "Showing 500 images · scanned 500 of 501");
+        using MainForm form = ShowLoaded(appData, Textures(501), "Showing 500 images · scanned 500 of 501");
         var grid = TestCache.Field<ThumbnailGrid>(form, "_grid");
 
         TestCache.Field<ToolStripDropDown>(form, "_viewMenu").Items[0].PerformClick();
@@ -96,9 +97,7 @@ public class MainFormTests
     public void RefreshPicksUpTexturesAddedAfterLoading()
     {
         using var appData = new TestCache();
-        appData.Write("NeuroViewer", Textures(1));
-        using MainForm form = TestCache.ShowMainForm();
-        TestCache.WaitForStatus(form, "Showing 1 images · scanned 1 of 1");
+        using MainForm form = ShowLoaded(appData, Textures(1), "Showing 1 images · scanned 1 of 1");
 
         appData.Write("NeuroViewer", Textures(2));
         TestCache.Field<Button>(form, "_refresh").PerformClick();
@@ -110,9 +109,7 @@ public class MainFormTests
     public void DoubleClickingAThumbnailOpensItsPreview()
     {
         using var appData = new TestCache();
-        appData.Write("NeuroViewer", Textures(2));
-        using MainForm form = TestCache.ShowMainForm();
-        TestCache.WaitForStatus(form, "Showing 2 images · scanned 2 of 2");
+        using MainForm form = ShowLoaded(appData, Textures(2), "Showing 2 images · scanned 2 of 2");
         var grid = TestCache.Field<ThumbnailGrid>(form, "_grid");
 
         // The second tile starts at x = 10 + 160 + 10.

@@ -60,23 +60,12 @@ internal sealed class TestCache : IDisposable
     public static T Field<T>(object owner, string name) =>
         (T)owner.GetType().GetField(name, BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(owner)!;
 
-    /// <summary>
-    /// Shows the main window as Application.Run would, with its synchronisation context.
-    /// </summary>
-    public static MainForm ShowMainForm()
-    {
-        SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
-        var form = new MainForm();
-        form.Show();
-        return form;
-    }
-
     public static void WaitFor(Func<bool> condition)
     {
         var clock = Stopwatch.StartNew();
         while (!condition())
         {
-            if (clock.Elapsed > TimeSpan.FromSeconds(60)) throw new TimeoutException();
+            if (clock.Elapsed > TimeSpan.FromSeconds(20)) throw new TimeoutException();
             Application.DoEvents();
             Thread.Sleep(5);
         }
