@@ -68,18 +68,6 @@ internal sealed class ThumbnailGrid : ScrollableControl
         UpdateLayout();
     }
 
-    protected override void OnScroll(ScrollEventArgs se)
-    {
-        base.OnScroll(se);
-        Invalidate();
-    }
-
-    protected override void OnMouseWheel(MouseEventArgs e)
-    {
-        base.OnMouseWheel(e);
-        Invalidate();
-    }
-
     protected override void OnPaint(PaintEventArgs e)
     {
         base.OnPaint(e);
