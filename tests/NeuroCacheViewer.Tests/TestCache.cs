@@ -40,11 +40,11 @@ internal sealed class TestCache : IDisposable
             entries.Write(Enumerable.Range(0, 16).Select(i => Convert.ToByte(hex.Substring(i * 2, 2), 16)).ToArray());
             entries.Write(data?.Length ?? -1); entries.Write(Math.Max(0, (data?.Length ?? 0) - 600)); entries.Write(0u);
             var head = new byte[600];
-            if (data == null) { cache.Write(head, 0, 600); continue; }
-            Array.Copy(data, head, Math.Min(600, data.Length));
+            if (data != null) Array.Copy(data, head, Math.Min(600, data.Length));
             cache.Write(head, 0, 600);
-            Directory.CreateDirectory(Path.Combine(root, id.Substring(0, 1)));
-            File.WriteAllBytes(Path.Combine(root, id.Substring(0, 1), id + ".texture"), data.Skip(600).ToArray());
+            if (data == null) continue;
+            string bodies = Directory.CreateDirectory(Path.Combine(root, id[..1])).FullName;
+            File.WriteAllBytes(Path.Combine(bodies, id + ".texture"), data.Skip(600).ToArray());
         }
         return root;
     }
