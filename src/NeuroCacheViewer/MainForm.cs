@@ -193,7 +193,8 @@ internal sealed class MainForm : Form
             }
         }
         catch (OperationCanceledException) { }
-        finally { if (!IsDisposed) { _loadMore.Enabled = _scanned < _visible.Count; UpdateStatus(); } }
+        // A cancelled page leaves the button and status to the work that cancelled it.
+        finally { if (!IsDisposed && !token.IsCancellationRequested) { _loadMore.Enabled = _scanned < _visible.Count; UpdateStatus(); } }
     }
     private void UpdateStatus() => _status.Text = $"Showing {_grid.ItemCount:N0} images · scanned {_scanned:N0} of {_visible.Count:N0}";
     private void ClearGrid() => _grid.ClearItems();

@@ -41,6 +41,21 @@ public class MainFormTests
     }
 
     [Fact]
+    public void APageCancelledByANewSortLeavesLoadMoreDisabledUntilTheNewPageEnds()
+    {
+        using var appData = new TestCache();
+        using MainForm form = ShowLoaded(appData, Textures(501), "Showing 500 images · scanned 500 of 501");
+        var sort = TestCache.Field<ComboBox>(form, "_sort");
+        var loadMore = TestCache.Field<Button>(form, "_loadMore");
+
+        sort.SelectedIndex = 3;
+        sort.SelectedIndex = 4;
+
+        TestCache.WaitFor(() => loadMore.Enabled);
+        Assert.Equal(500, TestCache.Field<ThumbnailGrid>(form, "_grid").ItemCount);
+    }
+
+    [Fact]
     public void FilterKeepsIdsContainingTheTextIgnoringCase()
     {
         using var appData = new TestCache();
