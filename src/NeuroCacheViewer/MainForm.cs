@@ -115,7 +115,9 @@ internal sealed class MainForm : Form
         // The running page is cancelled and the grid emptied before the index is read, so
         // thumbnails from the previous account never mix with the new one.
         CancelWork(); ClearGrid(); _status.Text = "Reading cache index…";
-        try { _cache = await Task.Run(() => new TextureCache(account.CachePath)); await RefreshAsync(); }
+        // A read that ends after another account was selected is dropped, so only the selected
+        // account's index reaches _cache.
+        try { TextureCache cache = await Task.Run(() => new TextureCache(account.CachePath)); if (!Equals(_accounts.SelectedItem, account)) return; _cache = cache; await RefreshAsync(); }
         catch (Exception ex) { _status.Text = "Could not read cache"; MessageBox.Show(this, ex.Message, "Cache error", MessageBoxButtons.OK, MessageBoxIcon.Error); }
     }
     private async Task ReloadSelectedCacheAsync()

@@ -1,3 +1,5 @@
+using System.Diagnostics;
+
 namespace NeuroCacheViewer.Tests;
 
 public class MainFormTests
@@ -53,6 +55,27 @@ public class MainFormTests
 
         TestCache.WaitFor(() => loadMore.Enabled);
         Assert.Equal(500, TestCache.Field<ThumbnailGrid>(form, "_grid").ItemCount);
+    }
+
+    [Fact]
+    public void AnIndexReadEndingAfterTheNextAccountIsSelectedIsDropped()
+    {
+        using var appData = new TestCache();
+        // Alt sorts first and is read first; its index is a pipe, so the read waits until the test
+        // writes into it.
+        string entries = Path.Combine(appData.Write("NeuroViewer-profile-Alt", Textures(2)), "texture.entries");
+        byte[] index = File.ReadAllBytes(entries);
+        File.Delete(entries);
+        Process.Start("mkfifo", entries)!.WaitForExit();
+        using MainForm form = ShowLoaded(appData, Textures(1), "Reading cache index…");
+
+        TestCache.Field<ComboBox>(form, "_accounts").SelectedIndex = 1;
+        TestCache.WaitForStatus(form, "Showing 1 images · scanned 1 of 1");
+        File.WriteAllBytes(entries, index);
+        var clock = Stopwatch.StartNew();
+        TestCache.WaitFor(() => clock.Elapsed > TimeSpan.FromSeconds(1));
+
+        Assert.Equal("Showing 1 images · scanned 1 of 1", TestCache.Field<Label>(form, "_status").Text);
     }
 
     [Fact]
