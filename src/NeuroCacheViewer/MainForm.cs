@@ -176,10 +176,14 @@ internal sealed class MainForm : Form
                     var images = new Bitmap?[chunk.Length];
                     // At most two decodes run at once, and the token stops further iterations once
                     // the work is cancelled.
-                    Parallel.For(0, chunk.Length, new ParallelOptions { CancellationToken = token, MaxDegreeOfParallelism = 2 }, i =>
+                    try
                     {
-                        images[i] = _cache.DecodeThumbnail(chunk[i], size);
-                    });
+                        Parallel.For(0, chunk.Length, new ParallelOptions { CancellationToken = token, MaxDegreeOfParallelism = 2 }, i =>
+                        {
+                            images[i] = _cache.DecodeThumbnail(chunk[i], size);
+                        });
+                    }
+                    catch (OperationCanceledException) { foreach (Bitmap? image in images) image?.Dispose(); throw; }
                     var batch = new List<(string Id, Bitmap Image)>(chunk.Length);
                     for (int i = 0; i < images.Length; i++)
                         if (images[i] is Bitmap image) batch.Add((chunk[i], image));
