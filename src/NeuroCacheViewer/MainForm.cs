@@ -189,8 +189,8 @@ internal sealed class MainForm : Form
                         if (images[i] is Bitmap image) batch.Add((chunk[i], image));
                     return batch;
                 }, token);
-                // If cancellation arrived while this chunk ran, its bitmaps never reach the grid
-                // and are disposed here.
+                // A loop cancelled midway disposes its bitmaps before rethrowing. If cancellation
+                // arrived after the loop ended, they never reach the grid and are disposed here.
                 if (token.IsCancellationRequested) { foreach (var item in decoded) item.Image.Dispose(); return; }
                 _grid.AddRange(decoded);
                 UpdateStatus();
